@@ -45,7 +45,7 @@ public sealed class EntitlementManager
         // fails.
         if (string.IsNullOrWhiteSpace(result.ActivationToken))
         {
-            throw new LicenseApiException("Activation succeeded without an activation token.");
+            throw new LicenseApiException("Activation succeeded without an activation token.", false);
         }
 
         var now = _utcNow();

@@ -20,7 +20,7 @@ public partial class App : Application
         ConfigureErrorCapture();
         if (e.Args.Contains("--self-test", StringComparer.OrdinalIgnoreCase))
         {
-            Environment.Exit(SelfTest.Run() ? 0 : 1);
+            Environment.Exit(LicensingSelfTest.Run() ? 0 : 1);
             return;
         }
 

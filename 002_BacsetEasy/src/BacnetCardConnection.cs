@@ -244,7 +244,7 @@ namespace BacsetEasy
             }, token);
 
         public Task UploadAsync(IEnumerable<IndexRow> source,
-            IProgress<(int Current, int Total, string Name)> progress, CancellationToken token) =>
+            IProgress<(int Done, int Total, string Message)> progress, CancellationToken token) =>
             Task.Run(() =>
             {
                 EnsureConnected();
@@ -297,7 +297,7 @@ namespace BacsetEasy
             }, token);
 
         public Task BackupAsync(IEnumerable<IndexRow> source, string path,
-            IProgress<(int Current, int Total, string Name)> progress, CancellationToken token) =>
+            IProgress<(int Done, int Total, string Message)> progress, CancellationToken token) =>
             Task.Run(() =>
             {
                 EnsureConnected();
@@ -333,7 +333,7 @@ namespace BacsetEasy
             }, token);
 
         public Task ReviewNamesAsync(IEnumerable<IndexRow> source,
-            IProgress<(int Current, int Total, string Name)> progress, CancellationToken token) =>
+            IProgress<(int Done, int Total, string Message)> progress, CancellationToken token) =>
             Task.Run(() =>
             {
                 EnsureConnected();
@@ -405,7 +405,7 @@ namespace BacsetEasy
             }, token);
 
         public Task ReadIndexMetadataAsync(IEnumerable<IndexRow> source,
-            IProgress<(int Current, int Total, string Name)> progress, CancellationToken token) =>
+            IProgress<(int Done, int Total, string Message)> progress, CancellationToken token) =>
             Task.Run(async () =>
             {
                 EnsureConnected();
@@ -435,7 +435,7 @@ namespace BacsetEasy
             }, token);
 
         public Task<IReadOnlyList<IndexRow>> ReadIndexesAsync(
-            IProgress<(int Current, int Total, string Name)> progress,
+            IProgress<(int Done, int Total, string Message)> progress,
             CancellationToken token) =>
             Task.Run<IReadOnlyList<IndexRow>>(() =>
             {

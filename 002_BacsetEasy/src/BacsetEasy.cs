@@ -6,8 +6,6 @@ using System.Net.Http;
 using System.Net.Mail;
 using System.Net.Sockets;
 using System.Collections.Concurrent;
-using BACnet;
-using BACnet.Serial;
 using NModbus;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;

@@ -154,27 +154,27 @@ public sealed class DisconnectedCardConnection : ICardConnection, IAsyncDisposab
 
     public Task UploadAsync(
         IEnumerable<IndexRow> source,
-        IProgress<(int done, int total, string message)> progress,
+        IProgress<(int Done, int Total, string Message)> progress,
         CancellationToken token) => throw NotConnected();
 
     public Task BackupAsync(
         IEnumerable<IndexRow> source,
         string path,
-        IProgress<(int done, int total, string message)> progress,
+        IProgress<(int Done, int Total, string Message)> progress,
         CancellationToken token) => throw NotConnected();
 
     public Task ReviewNamesAsync(
         IEnumerable<IndexRow> source,
-        IProgress<(int done, int total, string message)> progress,
+        IProgress<(int Done, int Total, string Message)> progress,
         CancellationToken token) => throw NotConnected();
 
     public Task ReadIndexMetadataAsync(
         IEnumerable<IndexRow> source,
-        IProgress<(int done, int total, string message)> progress,
+        IProgress<(int Done, int Total, string Message)> progress,
         CancellationToken token) => throw NotConnected();
 
     public Task<IReadOnlyList<IndexRow>> ReadIndexesAsync(
-        IProgress<(int done, int total, string message)> progress,
+        IProgress<(int Done, int Total, string Message)> progress,
         CancellationToken token) => throw NotConnected();
 
     public Task<CardSettings> ReadSettingsAsync(CancellationToken token) => throw NotConnected();

@@ -395,7 +395,7 @@ public partial class MainWindow
         if (!DiscoverButton.IsEnabled) return;
         // Redetect USB COM ports the moment the technician starts discovery. Selecting the MS/TP
         // transport should never be required merely to refresh this list.
-        if (TransportBox.SelectedIndex == 1) RefreshComPorts(ComPortBox, connect: false);
+        if (TransportBox.SelectedIndex == 1) RefreshComPorts(ComPortBox, manual: false);
         DiscoverButton.IsEnabled = false;
         DeviceList.ItemsSource = null;
         DeviceDetails.Text = "Connection status: Searching…";

@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using Microsoft.VisualBasic;
 using System.Windows.Automation;
 using System.Threading.Tasks;
-using BacsetEasy.Integration;
 
 namespace BacsetEasy;
 
@@ -50,7 +49,7 @@ public partial class MainWindow
                 BaudTestStatus.Text = $"Testing {rate:N0} baud — listening for up to 25 seconds…";
                 FooterStatus.Text = $"Read-only MS/TP test at {rate:N0} baud: three discovery attempts…";
                 var candidate = new BacnetCardConnection(new BacnetConnectionOptions(
-                    "MSTP", "", port, rate, localMac, "", MaximumMaster: 3, ReplyTimeout: 7000));
+                    "MSTP", "", port, rate, localMac, "", DiscoveryAttempts: 3, ReplyWindowMilliseconds: 7000));
                 IReadOnlyList<DeviceInfo> found;
                 // A candidate that throws is disposed before the exception moves on, so the port
                 // is not held open while the outer catch reports the failure and the rest of the

@@ -335,7 +335,7 @@ public partial class MainWindow
             return;
         }
         var confirmation = MessageBox.Show(
-            $"Send this redacted diagnostic report directly to Northbeam Controls?\n\nFile: {Path.GetFileName(latest.Value.Path)}\nSize: {System.Text.Encoding.UTF8.GetByteCount(latest.Value.ReportText):N0} bytes\n\nNo customer email address or email program is used. BACnet/Modbus values, CSV contents, passwords, license keys, tokens, and email addresses are excluded or redacted.",
+            $"Send this redacted diagnostic report directly to Northbeam Controls?\n\nFile: {Path.GetFileName(latest.Value.Path)}\nSize: {System.Text.Encoding.UTF8.GetByteCount(latest.Value.Content):N0} bytes\n\nNo customer email address or email program is used. BACnet/Modbus values, CSV contents, passwords, license keys, tokens, and email addresses are excluded or redacted.",
             "Send diagnostic report",
             MessageBoxButton.YesNo,
             MessageBoxImage.Question);
@@ -349,7 +349,7 @@ public partial class MainWindow
         EmailErrorReportStatus.Text = "Securely sending one redacted report…";
         try
         {
-            var result = await licensingClient.SubmitErrorReportAsync(state.ActivationToken, latest.Value.ReportText);
+            var result = await licensingClient.SubmitErrorReportAsync(state.ActivationToken, latest.Value.Content);
             EmailErrorReportStatus.Text = result.Success
                 ? "✓ Report delivered directly to Northbeam Controls. No customer email was used."
                 : "The report was not accepted. Nothing was reported as delivered.";

@@ -10,7 +10,7 @@ namespace BacsetEasy;
 public static class ModbusReader
 {
     /// <summary>Probes each Modbus unit ID on the selected bus. A valid Modbus exception is still a reply.</summary>
-    public static Task<IReadOnlyList<ModbusDevice>> DiscoverAsync(ModbusReadOptions options, byte firstUnit, byte lastUnit, IProgress<(int scanned, int total)>? progress, CancellationToken token) => Task.Run<IReadOnlyList<ModbusDevice>>(() =>
+    public static Task<IReadOnlyList<ModbusDevice>> DiscoverAsync(ModbusReadOptions options, byte firstUnit, byte lastUnit, IProgress<(int scanned, int total)>? progress, CancellationToken token = default) => Task.Run<IReadOnlyList<ModbusDevice>>(() =>
     {
         // Modbus unit IDs run 1–247; 0 is the broadcast address and gives no reply, so it is never
         // probed.
@@ -107,7 +107,7 @@ public static class ModbusReader
 
     /// <summary>Probes an address window. Missing addresses reply with exceptions and are skipped.</summary>
     public static Task<IReadOnlyList<ModbusValue>> ScanAddressesAsync(ModbusReadOptions options,
-        ushort firstAddress, ushort lastAddress, CancellationToken token) => Task.Run<IReadOnlyList<ModbusValue>>(() =>
+        ushort firstAddress, ushort lastAddress, CancellationToken token = default) => Task.Run<IReadOnlyList<ModbusValue>>(() =>
     {
         if (firstAddress > lastAddress)
             throw new ArgumentOutOfRangeException(nameof(firstAddress), "Index scan start cannot exceed the end address.");
@@ -181,7 +181,7 @@ public static class ModbusReader
     }
 
     /// <summary>Reads a block and expands words/bits into reviewable add-value rows.</summary>
-    public static Task<IReadOnlyList<ModbusValue>> ReadAsync(ModbusReadOptions options, CancellationToken token) => Task.Run<IReadOnlyList<ModbusValue>>(() =>
+    public static Task<IReadOnlyList<ModbusValue>> ReadAsync(ModbusReadOptions options, CancellationToken token = default) => Task.Run<IReadOnlyList<ModbusValue>>(() =>
     {
         var factory = new ModbusFactory();
         if (options.Tcp)
@@ -227,7 +227,7 @@ public static class ModbusReader
 
     /// <summary>Writes one Holding Register or Coil and immediately reads the same address back.</summary>
     public static Task<ModbusValue> WriteAndVerifyAsync(ModbusReadOptions options, ushort address, ushort value,
-        CancellationToken token) => Task.Run(() =>
+        CancellationToken token = default) => Task.Run(() =>
     {
         var factory = new ModbusFactory();
         if (options.Tcp)
