@@ -29,13 +29,13 @@ public sealed class EntitlementManager
         LicensingClient client,
         WindowsLicenseStateStore store,
         int maximumOfflineDays = 7,
-        Func<DateTimeOffset>? utcNow = null)
+        Func<DateTimeOffset>? nowProvider = null)
     {
         _client = client;
         _store = store;
         // Caps offline use at 7 days whatever the caller passes; negative values become 0.
         _maximumOfflineDays = Math.Clamp(maximumOfflineDays, 0, 7);
-        _utcNow = utcNow ?? (() => DateTimeOffset.UtcNow);
+        _utcNow = nowProvider ?? (() => DateTimeOffset.UtcNow);
     }
 
     public async Task<EntitlementResult> ActivateAsync(string key, string email, CancellationToken token = default)
@@ -71,7 +71,7 @@ public sealed class EntitlementManager
     /// clear stored credentials; transient network/server failures never do.
     /// </summary>
     public async Task<EntitlementResult> ValidateAsync(
-        bool forceOnline,
+        bool force,
         CancellationToken token = default)
     {
         var state = _store.Load();
@@ -87,7 +87,7 @@ public sealed class EntitlementManager
         var locallyExpired = state.ExpiresAt is { } localExpiry && now >= localExpiry;
         // A clock earlier than the last validation or a passed local expiry forces an online check
         // even inside the 24-hour window.
-        if (!forceOnline && !futureTimestamp && !locallyExpired && now - state.LastValidatedUtc < ValidationInterval)
+        if (!force && !futureTimestamp && !locallyExpired && now - state.LastValidatedUtc < ValidationInterval)
         {
             return FromState(state, EntitlementStatus.Active, "License is active.");
         }

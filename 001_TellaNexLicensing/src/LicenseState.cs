@@ -9,7 +9,7 @@ public sealed record LicenseState(
     DateTimeOffset LastValidatedUtc,
     int GracePeriodDays,
     string? ProductName,
-    DateTimeOffset? ExpiresAt,
+    DateTimeOffset? ExpiresAt = null,
     bool IsTrial = false,
     int TrialCardProgramsRemaining = -1,
     int TrialAddressChangesRemaining = -1,

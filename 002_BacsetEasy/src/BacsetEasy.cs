@@ -37,14 +37,15 @@ public partial class MainWindow : Window
         {
             EasyAddressStatus.Text = "Change accepted; requesting restart and waiting for verified reconnect…";
             var restartAttempt = await connection.ApplySettingsAndRestartAsync(settings, CarelFactoryRestartPassword, token);
-            // When the reconnect is not shown as verified, the method returns early with false and
-            // leaves the connection panel on the last verified values.
+            // When the restart is not acknowledged or the reconnect is postponed, the method returns
+            // early with false and leaves the connection panel on the last verified values.
             if (!ShowCardChangeReconnect(settings, identityChanges, restartAttempt))
             {
                 EasyAddressStatus.Text = "Settings were written but are not yet verified. The connection panel still shows the last verified values.";
                 FooterStatus.Text = "Reconnect pending.";
                 return verified;
             }
+            await ReconnectAndVerifyAsync(settings, token, true);
         }
         else
         {

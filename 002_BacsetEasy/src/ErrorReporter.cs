@@ -11,7 +11,7 @@ namespace BacsetEasy;
 
 internal static class ErrorReporter
 {
-    private const string SupportEmail = "support@fieldlink-help.example";
+    internal const string SupportEmail = "support@fieldlink-help.example";
     private static readonly object EmailLaunchGate = new();
     private static readonly TimeSpan EmailLaunchCooldown = TimeSpan.FromSeconds(45);
     private static DateTimeOffset lastEmailLaunchUtc = DateTimeOffset.MinValue;

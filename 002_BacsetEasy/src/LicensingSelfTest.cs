@@ -244,10 +244,10 @@ internal static class LicensingSelfTest
                 7,
                 "FieldLink Configurator",
                 now.AddDays(14),
-                isTrial: true,
-                trialCardProgramsRemaining: 1,
-                trialAddressChangesRemaining: 1,
-                trialPointWritesRemaining: 5));
+                IsTrial: true,
+                TrialCardProgramsRemaining: 1,
+                TrialAddressChangesRemaining: 1,
+                TrialPointWritesRemaining: 5));
             var trialOfflineClient = new LicensingClient(
                 "https://license-api.example",
                 "fieldlink-configurator",
@@ -256,13 +256,13 @@ internal static class LicensingSelfTest
             try
             {
                 // Fifteen days on is past the trial expiry of now + 14. Offline, this must report
-                // TrialOfflineGrace and still deny paid features.
+                // Expired and deny paid features.
                 var trialOffline = new EntitlementManager(
                     trialOfflineClient,
                     store,
                     nowProvider: () => now.AddDays(15))
                     .ValidateAsync(force: true).GetAwaiter().GetResult();
-                if (trialOffline.Status != EntitlementStatus.TrialOfflineGrace || trialOffline.CanUsePaidFeatures)
+                if (trialOffline.Status != EntitlementStatus.Expired || trialOffline.CanUsePaidFeatures)
                 {
                     return false;
                 }
@@ -281,7 +281,7 @@ internal static class LicensingSelfTest
                 .ValidateAsync(force: true).GetAwaiter().GetResult();
             // A 403 with success false must wipe the stored state (the trial state saved above)
             // and clear the last validation time, not fall back to offline grace.
-            if (revoked.Status != EntitlementStatus.Revoked || revoked.CanUsePaidFeatures || store.Load() is not null || revoked.LastValidatedUtc is not null)
+            if (revoked.Status != EntitlementStatus.ActionRequired || revoked.CanUsePaidFeatures || store.Load() is not null || revoked.LastValidatedUtc is not null)
             {
                 return false;
             }
@@ -293,10 +293,10 @@ internal static class LicensingSelfTest
                 "1.1.13",
                 new ThrowingHandler());
             // The clock reads one hour before the last validation. That must be reported as
-            // Revoked even though the network is down.
+            // ActionRequired even though the network is down.
             var tampered = new EntitlementManager(clockTamperClient, store, nowProvider: () => now.AddHours(-1))
                 .ValidateAsync(force: true).GetAwaiter().GetResult();
-            if (tampered.Status != EntitlementStatus.Revoked)
+            if (tampered.Status != EntitlementStatus.ActionRequired)
             {
                 return false;
             }

@@ -2,6 +2,8 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Media;
 
 namespace BacsetEasy;
 
@@ -165,8 +167,81 @@ public partial class MainWindow : Window
     private static Button HandledButton(RoutedEventHandler handler)
     {
         var button = new Button();
+        button.Padding = new Thickness(10, 3, 10, 3);
+        button.Margin = new Thickness(0, 4, 8, 4);
         button.Click += handler;
         return button;
+    }
+
+    /// <summary>
+    /// Status and value text wraps, so long messages stay inside their panel.
+    /// </summary>
+    private static TextBlock Note(string text = "") =>
+        new() { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 4) };
+
+    /// <summary>
+    /// Adds each text as a ComboBoxItem, because the code reads ((ComboBoxItem)box.SelectedItem).Content back as
+    /// that text, and selects the item at selected.
+    /// </summary>
+    private static ComboBox Fill(ComboBox box, int selected, params string[] items)
+    {
+        foreach (var item in items) box.Items.Add(new ComboBoxItem { Content = item });
+        box.SelectedIndex = selected;
+        return box;
+    }
+
+    private static T Add<T>(T panel, params UIElement[] children) where T : Panel
+    {
+        foreach (var child in children) panel.Children.Add(child);
+        return panel;
+    }
+
+    private static WrapPanel Line(params UIElement[] children) => Add(new WrapPanel(), children);
+
+    /// <summary>
+    /// A caption above its control; a control without a set width gets a minimum one so it stays usable
+    /// inside a WrapPanel.
+    /// </summary>
+    private static StackPanel Field(string caption, FrameworkElement control)
+    {
+        if (double.IsNaN(control.Width)) control.MinWidth = 120;
+        return Add(new StackPanel { Margin = new Thickness(0, 4, 12, 4) }, new TextBlock { Text = caption }, control);
+    }
+
+    /// <summary>
+    /// A caption beside a value on one line.
+    /// </summary>
+    private static StackPanel Pair(string caption, TextBlock value) =>
+        Add(new StackPanel { Orientation = Orientation.Horizontal }, new TextBlock { Text = caption, Width = 140, Margin = new Thickness(0, 4, 0, 4) }, value);
+
+    private static DataGridTextColumn Column(string header, string path) =>
+        new() { Header = header, Binding = new Binding(path) { Mode = BindingMode.OneWay }, IsReadOnly = true };
+
+    private static void Columns(DataGrid grid, params DataGridColumn[] columns)
+    {
+        grid.AutoGenerateColumns = false;
+        grid.CanUserAddRows = grid.CanUserDeleteRows = false;
+        foreach (var column in columns) grid.Columns.Add(column);
+    }
+
+    /// <summary>
+    /// Every element but the last is docked at the top; the last one (a table) fills the rest.
+    /// </summary>
+    private static DockPanel Docked(params UIElement[] children)
+    {
+        foreach (var child in children[..^1]) DockPanel.SetDock(child, Dock.Top);
+        return Add(new DockPanel { Margin = new Thickness(16, 12, 16, 12) }, children);
+    }
+
+    private static void SetTab(TabItem tab, string header, UIElement content)
+    {
+        tab.Header = header;
+        tab.Content = content is DockPanel or Grid ? content : new ScrollViewer
+        {
+            Content = content,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Padding = new Thickness(16, 12, 16, 12)
+        };
     }
 
     /// <summary>
@@ -372,6 +447,251 @@ public partial class MainWindow : Window
         AboutTab = new TabItem();
         AboutVersionText = new TextBlock();
         FooterStatus = new TextBlock();
+
+        foreach (var (control, caption) in new (ContentControl, string)[]
+        {
+            (BaudTestButton, "Find baud rate"), (DiscoverButton, "Find cards"), (easyOpenCsvButton, "Open index CSV…"),
+            (EasyProgramButton, "Program card"), (QuickProgramButton, "Quick program"), (EasyAddressButton, "Change address"),
+            (EasyReadButton, "Read indexes"), (ApplySettingsButton, "Apply settings"), (templateButton, "Save template…"),
+            (openCsvButton, "Open CSV…"), (reviewNamesButton, "Review against card"), (backupButton, "Back up card names…"),
+            (uploadButton, "Upload and verify"), (BacnetReadAllButton, "Read object"), (BacnetExpandButton, "Expand table"),
+            (bacnetPopoutButton, "Pop out table"), (bacnetDiscoverPointsButton, "Read object list"), (bacnetReadRangeButton, "Read range"),
+            (BacnetPollButton, "Start"), (bacnetWriteButton, "Write and verify"), (readCardSettingsButton, "Read card settings"),
+            (healthTestButton, "Test connection health"), (exportReportButton, "Export verification report…"),
+            (restoreBackupButton, "Restore backup…"), (resetNamesButton, "Reset index names…"), (saveProfileButton, "Save setup profile…"),
+            (loadProfileButton, "Load setup profile…"), (modbusReadButton, "Read"), (ModbusWriteButton, "Write and verify"),
+            (carelReadButton, "Read CAREL points"), (carelWriteButton, "Write and verify"), (ModbusDiscoverButton, "Find units"),
+            (ModbusIndexScanButton, "Scan readable addresses"), (LicenseActivateButton, "Activate"), (LicenseCheckButton, "Check now"),
+            (LicenseDeactivateButton, "Deactivate this device"), (licensePurchaseButton, "Buy a license"),
+            (licenseRecoveryButton, "Recover license key"), (licenseSupportButton, "Support"),
+            (SendErrorReportButton, "Send latest report directly"), (EmailErrorReportButton, "Open default email app"),
+            (suggestionButton, "Send a suggestion…"), (viewEulaButton, "License agreement"), (viewPrivacyButton, "Privacy policy"),
+            (ftdiDriversButton, "FTDI drivers"), (ftdiGuideButton, "FTDI driver install guide"),
+            (ChangedOnlyBox, "Write only changed indexes"), (BacnetWriteEnableBox, "Expert: enable BACnet property write"),
+            (ModbusWriteEnableBox, "Expert: enable Modbus override"), (CarelWriteEnableBox, "Expert: enable CAREL point write")
+        })
+            control.Content = caption;
+        foreach (var text in new[] { ConnectionSubtitle, BaudTestStatus, DeviceDetails, ConnectionTip, EasyConnectStatus, EasyProgramStatus,
+            EasyAddressStatus, SettingsValidationStatus, SettingsStatus, UploadStatus, BacnetReadResult, BacnetPresentValueResult,
+            BacnetObjectNameResult, BacnetDescriptionResult, BacnetUnitsResult, BacnetDiscoveryStatus, MaintenanceStatus, ModbusPageSubtitle,
+            ModbusStatus, CarelProfileStatus, LicenseStatusDetails, EmailErrorReportStatus, FooterStatus })
+        {
+            text.TextWrapping = TextWrapping.Wrap;
+            text.Margin = new Thickness(0, 4, 0, 4);
+        }
+        FooterStatus.Text = "Ready — choose a connection and find a device.";
+
+        // Items and first selections. Selection handlers return until the window has
+        // loaded, so nothing below runs one. Visibility starts as the handlers would set it for
+        // the first selections: BACnet/IP, Modbus RTU, standard Modbus mode, writes locked.
+        string[] bauds = ["9600", "19200", "38400", "76800", "115200"];
+        Fill(TransportBox, 0, "BACnet/IP", "BACnet MS/TP (RS-485)", "BACnet/IP through a router", "Modbus RTU", "Modbus TCP");
+        Fill(DiscoveryBaudBox, 2, bauds);
+        Fill(EasyBaudBox, 2, bauds);
+        Fill(BaudBox, 2, bauds);
+        Fill(ModbusModeBox, 1, "CAREL", "Standard Modbus");
+        Fill(ModbusTransportBox, 0, "RTU (serial)", "TCP");
+        Fill(ModbusBaudBox, 1, bauds);
+        Fill(ModbusParityBox, 0, Enum.GetNames<System.IO.Ports.Parity>());
+        Fill(ModbusStopBitsBox, 1, "1", "2");
+        Fill(ModbusDataTypeBox, 2, "Coils", "Discrete Inputs", "Holding Registers", "Input Registers");
+        Fill(CarelTypeBox, 0, "Analog", "Integer", "Digital");
+        Fill(BacnetValueTypeBox, 3, "Text", "Unsigned", "Signed", "Real", "Enumerated", "Boolean");
+        Fill(BacnetObjectTypeBox, 0, "analog-value", "binary-value", "multi-state-value", "notification-class", "device");
+        BacnetObjectTypeBox.IsEditable = true;
+        // The range reader takes the object type from Tag; Content is only the caption.
+        foreach (var (caption, type) in new[] { ("Analog values", "analog-value"), ("Binary values", "binary-value"), ("Multi-state values", "multi-state-value") })
+            BacnetRangeTypeBox.Items.Add(new ComboBoxItem { Content = caption, Tag = type });
+        BacnetRangeTypeBox.SelectedIndex = 0;
+        DeviceList.DisplayMemberPath = nameof(DeviceInfo.Name);
+        DeviceList.Height = 110;
+        CarelProfileBox.DisplayMemberPath = nameof(CarelModbusProfile.Name);
+        ModbusDiscoveredBox.DisplayMemberPath = nameof(ModbusDevice.Description);
+        ChangedOnlyBox.IsChecked = true;
+        LocalMacBox.Text = "100";
+        DeviceInstanceBox.Text = EasyInstanceBox.Text = "77000";
+        StationBox.Text = EasyStationBox.Text = "1";
+        MaxMasterBox.Text = "127";
+        MaxFramesBox.Text = "1";
+        MaxAnalogBox.Text = MaxIntegerBox.Text = MaxDigitalBox.Text = "207";
+        BacnetObjectInstanceBox.Text = "1";
+        BacnetRangeFromBox.Text = "1";
+        BacnetRangeToBox.Text = "50";
+        BacnetPollSecondsBox.Text = "5";
+        BacnetWritePropertyBox.Text = "present-value";
+        ModbusPortBox.Text = "502";
+        ModbusUnitBox.Text = "1";
+        ModbusStartBox.Text = "0";
+        ModbusCountBox.Text = "10";
+        ModbusScanStartBox.Text = "1";
+        ModbusScanEndBox.Text = "32";
+        ModbusIndexStartBox.Text = "0";
+        ModbusIndexEndBox.Text = "100";
+        CarelIndexStartBox.Text = "1";
+        CarelIndexCountBox.Text = "10";
+        ProtocolBadge.Text = "BACNET MODE";
+        ProtocolBadge.FontWeight = HeaderTitle.FontWeight = FontWeights.SemiBold;
+        HeaderTitle.Text = "CAREL card setup without the guesswork";
+        HeaderTitle.FontSize = 20;
+        ConnectionSubtitle.Text = "Find a card, then select it.";
+        ConnectionTip.Text = "Finding cards is read-only. No controller values change until you confirm Program card or Change address.";
+        SerialOptions.Visibility = RouterOptions.Visibility = ModbusTab.Visibility = ModbusTcpOptions.Visibility = Visibility.Collapsed;
+        CarelReadPanel.Visibility = CarelPointColumn.Visibility = Visibility.Collapsed;
+        BacnetWritePanel.Visibility = ModbusWritePanel.Visibility = CarelWritePanel.Visibility = Visibility.Collapsed;
+        ModbusWriteAddressBox.IsEnabled = ModbusWriteValueBox.IsEnabled = ModbusWriteButton.IsEnabled = false;
+        UploadProgress.Height = 12;
+
+        // Connection panel on the left.
+        Add(IpOptions, Field("This computer's network IP (blank = automatic)", LocalIpBox));
+        Add(RouterOptions, Field("BACnet/IP router IP", RouterIpBox));
+        Add(SerialOptions, Field("COM port", ComPortBox), Field("Baud rate", DiscoveryBaudBox),
+            Field("This computer's MS/TP address (0–127)", LocalMacBox), BaudTestButton, BaudTestStatus);
+        Add(BacnetDiscoveryPanel, DiscoverButton, DeviceList, DeviceDetails);
+        ConnectionPanel.Width = 300;
+        ConnectionPanel.Padding = new Thickness(12);
+        ConnectionPanel.BorderBrush = Brushes.LightGray;
+        ConnectionPanel.BorderThickness = new Thickness(0, 0, 1, 0);
+        ConnectionPanel.Child = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = Add(new StackPanel(), new TextBlock { Text = "Connection", FontWeight = FontWeights.SemiBold, FontSize = 16 },
+                ConnectionSubtitle, Field("Connection type", TransportBox), IpOptions, RouterOptions, SerialOptions,
+                BacnetDiscoveryPanel, ConnectionTip)
+        };
+
+        SetTab(EasyTab, "Easy setup", Add(new StackPanel(),
+            Note("1. Connect"), EasyConnectStatus,
+            Note("2. Program index names"), Line(easyOpenCsvButton, EasyProgramButton, QuickProgramButton, ChangedOnlyBox), EasyProgramStatus,
+            Note("3. Card address"), Line(Field("Device Instance", EasyInstanceBox), Field("Station address", EasyStationBox), Field("Baud rate", EasyBaudBox)),
+            Line(EasyAddressButton, EasyReadButton), EasyAddressStatus));
+
+        SetTab(CardSettingsTab, "Card settings", Add(new StackPanel(),
+            Line(Field("Device Instance", DeviceInstanceBox), Field("Station address", StationBox), Field("Baud rate", BaudBox)),
+            Line(Field("Max Master", MaxMasterBox), Field("Max Info Frames", MaxFramesBox)),
+            Line(Field("Analog variables", MaxAnalogBox), Field("Integer variables", MaxIntegerBox), Field("Digital variables", MaxDigitalBox)),
+            SettingsValidationStatus, ApplySettingsButton, SettingsStatus));
+
+        Columns(IndexGrid,
+            new DataGridCheckBoxColumn { Header = "Use", Binding = new Binding(nameof(IndexRow.Selected)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged } },
+            Column("Type", nameof(IndexRow.ObjectType)), Column("Instance", nameof(IndexRow.ObjectInstance)),
+            Column("Name", nameof(IndexRow.ObjectName)), Column("Description", nameof(IndexRow.Description)),
+            Column("Units", nameof(IndexRow.Units)), Column("Card name", nameof(IndexRow.CurrentName)),
+            Column("Card description", nameof(IndexRow.CurrentDescription)), Column("Result", nameof(IndexRow.Result)),
+            Column("Details", nameof(IndexRow.ReviewDetails)), Column("Properties", nameof(IndexRow.PropertySummary)));
+        SetTab(IndexNamesTab, "Index names", Docked(
+            Line(templateButton, openCsvButton, reviewNamesButton, backupButton, uploadButton), UploadProgress, UploadStatus, IndexGrid));
+
+        // BACnet points: rows 2 and 6 are the gaps that Expand table closes.
+        Add(BacnetPageHeader, new TextBlock { Text = "BACnet points", FontWeight = FontWeights.SemiBold, FontSize = 16 },
+            Note("Read one object, read the object list or a range, and refresh the values live."));
+        BacnetManualPanel.Header = "Read one BACnet object";
+        BacnetManualPanel.Content = Add(new StackPanel(),
+            Line(Field("Object type", BacnetObjectTypeBox), Field("Instance", BacnetObjectInstanceBox), BacnetReadAllButton), BacnetReadResult,
+            Pair("Present value", BacnetPresentValueResult), Pair("Object name", BacnetObjectNameResult),
+            Pair("Description", BacnetDescriptionResult), Pair("Units", BacnetUnitsResult));
+        Columns(BacnetPointsGrid, Column("Type", nameof(BacnetPointValue.ObjectType)), Column("Instance", nameof(BacnetPointValue.Instance)),
+            Column("Name", nameof(BacnetPointValue.Name)), Column("Property", nameof(BacnetPointValue.Property)), Column("Value", nameof(BacnetPointValue.Value)));
+        BacnetPointsGrid.IsReadOnly = true;
+        Add(BacnetWritePanel, Line(Field("Property", BacnetWritePropertyBox), Field("Value type", BacnetValueTypeBox),
+            Field("Value", BacnetWriteValueBox), bacnetWriteButton));
+        BacnetExpertPanel.BorderBrush = Brushes.LightGray;
+        BacnetExpertPanel.BorderThickness = new Thickness(1);
+        BacnetExpertPanel.Padding = new Thickness(8);
+        BacnetExpertPanel.Child = Add(new StackPanel(), BacnetWriteEnableBox, BacnetWritePanel);
+        BacnetTopGap.Height = BacnetBottomGap.Height = new GridLength(8);
+        BacnetExplorerGrid.Margin = new Thickness(24, 14, 24, 14);
+        UIElement?[] bacnetRows =
+        [
+            BacnetPageHeader, BacnetManualPanel, null,
+            Line(bacnetDiscoverPointsButton, Field("Range type", BacnetRangeTypeBox), Field("From", BacnetRangeFromBox), Field("To", BacnetRangeToBox),
+                bacnetReadRangeButton, Field("Refresh every (s)", BacnetPollSecondsBox), BacnetPollButton, BacnetExpandButton, bacnetPopoutButton),
+            BacnetPointsGrid, BacnetDiscoveryStatus, null, BacnetExpertPanel
+        ];
+        for (var i = 0; i < bacnetRows.Length; i++)
+        {
+            BacnetExplorerGrid.RowDefinitions.Add(i switch
+            {
+                2 => BacnetTopGap,
+                6 => BacnetBottomGap,
+                4 => new RowDefinition(),
+                _ => new RowDefinition { Height = GridLength.Auto }
+            });
+            if (bacnetRows[i] is not { } element) continue;
+            Grid.SetRow(element, i);
+            BacnetExplorerGrid.Children.Add(element);
+        }
+        SetTab(BacnetPointsTab, "BACnet points", BacnetExplorerGrid);
+
+        SetTab(MaintenanceTab, "Maintenance", Add(new StackPanel(),
+            Line(readCardSettingsButton, healthTestButton),
+            Line(exportReportButton, restoreBackupButton, resetNamesButton),
+            Line(saveProfileButton, loadProfileButton), MaintenanceStatus));
+
+        ModbusPageTitle.FontWeight = FontWeights.SemiBold;
+        ModbusPageTitle.FontSize = 16;
+        ModbusRtuOptions.Orientation = ModbusTcpOptions.Orientation = Orientation.Horizontal;
+        Add(ModbusRtuOptions, Field("COM port", ModbusComBox), Field("Baud rate", ModbusBaudBox), Field("Parity", ModbusParityBox), Field("Stop bits", ModbusStopBitsBox));
+        Add(ModbusTcpOptions, Field("Host or IP", ModbusHostBox), Field("TCP port", ModbusPortBox));
+        Add(GenericReadPanel, Field("Data type", ModbusDataTypeBox), Field("Start address", ModbusStartBox), Field("Count", ModbusCountBox), modbusReadButton);
+        Add(GenericIndexScanPanel, Field("Scan addresses from", ModbusIndexStartBox), Field("to", ModbusIndexEndBox), ModbusIndexScanButton);
+        Add(ModbusWritePanel, Field("Address", ModbusWriteAddressBox), Field("Value", ModbusWriteValueBox), ModbusWriteButton);
+        Add(GenericWriteSection, ModbusWriteEnableBox, ModbusWritePanel);
+        Add(CarelWritePanel, Field("Index", CarelWriteIndexBox), Field("Value", CarelWriteValueBox), carelWriteButton);
+        CarelReadPanel.Child = Add(new StackPanel(),
+            Line(Field("CAREL configuration", CarelProfileBox), Field("Point type", CarelTypeBox), Field("First index", CarelIndexStartBox),
+                Field("Count", CarelIndexCountBox), carelReadButton),
+            CarelProfileStatus, CarelWriteEnableBox, CarelWritePanel);
+        CarelPointColumn.Header = "CAREL point";
+        CarelPointColumn.Binding = new Binding(nameof(ModbusValue.CarelPoint)) { Mode = BindingMode.OneWay };
+        Columns(ModbusGrid, CarelPointColumn, Column("Address", nameof(ModbusValue.Address)), Column("Type", nameof(ModbusValue.Register)),
+            Column("Decimal", nameof(ModbusValue.Decimal)), Column("Hex", nameof(ModbusValue.Hex)), Column("Signed", nameof(ModbusValue.Signed)));
+        ModbusGrid.IsReadOnly = true;
+        SetTab(ModbusTab, "Modbus", Docked(
+            ModbusPageTitle, ModbusPageSubtitle,
+            Line(Field("Mode", ModbusModeBox), Field("Transport", ModbusTransportBox), ModbusRtuOptions, ModbusTcpOptions, Field("Unit ID", ModbusUnitBox)),
+            Line(Field("Find Unit IDs from", ModbusScanStartBox), Field("to", ModbusScanEndBox), ModbusDiscoverButton, Field("Found units", ModbusDiscoveredBox)),
+            GenericReadPanel, GenericIndexScanPanel, CarelReadPanel, GenericWriteSection, ModbusStatus, ModbusGrid));
+
+        LicenseStateText.FontWeight = FontWeights.SemiBold;
+        LicenseStatusPanel.BorderThickness = new Thickness(1);
+        LicenseStatusPanel.Padding = new Thickness(12);
+        LicenseStatusPanel.Child = Add(new StackPanel(), LicenseStateText, LicenseStatusDetails,
+            Pair("Product", LicenseProductText), Pair("Last checked", LicenseLastCheckedText),
+            Pair("Expires", LicenseExpiryText), Pair("Access", LicenseAccessText));
+        LicenseEmailBox.Width = LicenseKeyBox.Width = 320;
+        SetTab(SettingsTab, "Settings", Add(new StackPanel(), LicenseStatusPanel,
+            Field("Purchase email", LicenseEmailBox), Field("License key (AF-XXXX-XXXX-XXXX-XXXX-XXXX-XXXX)", LicenseKeyBox),
+            Line(LicenseActivateButton, LicenseCheckButton, LicenseDeactivateButton),
+            Pair("This computer", LicenseDeviceText), Pair("Device fingerprint", LicenseFingerprintText),
+            Line(licensePurchaseButton, licenseRecoveryButton, licenseSupportButton)));
+
+        SetTab(HelpTab, "Help", Add(new StackPanel(),
+            Note("Error reports are saved on this computer with passwords, keys, e-mail addresses and field values redacted."),
+            Line(SendErrorReportButton, EmailErrorReportButton), EmailErrorReportStatus,
+            Line(suggestionButton, viewEulaButton, viewPrivacyButton),
+            Note("USB-to-RS485 adapters need the FTDI virtual COM port driver."), Line(ftdiDriversButton, ftdiGuideButton)));
+
+        SetTab(AboutTab, "About", Add(new StackPanel(),
+            new TextBlock { Text = LicenseConfiguration.ProductName, FontWeight = FontWeights.SemiBold, FontSize = 16 }, AboutVersionText,
+            Note("Commissioning tool for CAREL controllers over BACnet/IP, BACnet MS/TP and Modbus.")));
+
+        foreach (var tab in new[] { EasyTab, CardSettingsTab, IndexNamesTab, BacnetPointsTab, MaintenanceTab, ModbusTab, SettingsTab, HelpTab, AboutTab })
+            MainTabs.Items.Add(tab);
+        MainTabs.Margin = new Thickness(8);
+
+        var header = Add(new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(16, 10, 16, 10) }, HeaderTitle, ProtocolBadge);
+        ProtocolBadge.Margin = new Thickness(16, 0, 0, 0);
+        ProtocolBadge.VerticalAlignment = VerticalAlignment.Center;
+        FooterStatus.Margin = new Thickness(16, 4, 16, 6);
+        DockPanel.SetDock(header, Dock.Top);
+        DockPanel.SetDock(FooterStatus, Dock.Bottom);
+        DockPanel.SetDock(ConnectionPanel, Dock.Left);
+        Title = LicenseConfiguration.ProductName;
+        Width = 1280;
+        Height = 820;
+        MinWidth = 960;
+        MinHeight = 640;
+        Content = Add(new DockPanel(), header, FooterStatus, ConnectionPanel, MainTabs);
     }
 
     /// <summary>

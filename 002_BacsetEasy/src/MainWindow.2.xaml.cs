@@ -171,6 +171,10 @@ public partial class MainWindow
         return new ModbusReadOptions(false, "", 0, ModbusComBox.SelectedItem.ToString()!, baud, parity, stop, unit, dataType, start, count);
     }
 
+    /// <summary>An IPv4/IPv6 address or a DNS host name, with no scheme, path or port suffix.</summary>
+    private static bool IsValidHostOrIp(string text) =>
+        Uri.CheckHostName(text.Trim()) is UriHostNameType.IPv4 or UriHostNameType.IPv6 or UriHostNameType.Dns;
+
     /// <summary>BACnet MS/TP needs exclusive USB/RS-485 ownership. Modbus RTU needs that same serial
     /// port. Release the BACnet session on the UI/dispatcher thread before opening SerialPort.</summary>
     private async Task ReleaseBacnetSerialIfNeeded(ModbusReadOptions options)

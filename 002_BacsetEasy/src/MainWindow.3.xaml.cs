@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Sockets;
 using System.IO;
 using System.Text.Json;
@@ -250,6 +251,25 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Parses the value as the connection will before writing (invariant culture), so a value it
+    /// would refuse is caught before the confirmation.
+    /// </summary>
+    private static bool TryValidateBacnetWriteValue(string type, string value, out string message)
+    {
+        var invariant = CultureInfo.InvariantCulture;
+        message = type switch
+        {
+            "Text" => "",
+            "Unsigned" or "Enumerated" => uint.TryParse(value, NumberStyles.Integer, invariant, out _) ? "" : $"{type} values must be whole numbers 0–4,294,967,295.",
+            "Signed" => int.TryParse(value, NumberStyles.Integer, invariant, out _) ? "" : "Signed values must be whole numbers from -2,147,483,648 to 2,147,483,647.",
+            "Real" => float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, invariant, out _) ? "" : "Real values must be numbers with a dot as decimal separator, for example 21.5.",
+            "Boolean" => bool.TryParse(value, out _) ? "" : "Boolean values must be true or false.",
+            _ => "Choose Text, Unsigned, Signed, Real, Enumerated, or Boolean."
+        };
+        return message.Length == 0;
+    }
+
     private async void BacnetDiscoverPoints_Click(object sender, RoutedEventArgs e)
     {
         StopBacnetLiveRefresh();
@@ -428,45 +448,79 @@ public partial class MainWindow
         var restartForIdentityChange = TransportBox.SelectedIndex == 1 && identityChanges.Count > 0;
         var conflictNote = addressConflictMessage is null ? "" : "\n\n" + addressConflictMessage;
         if (!ConfirmLiveWrite("Apply card addressing?\n\nChanging the station address, baud rate, or Device Instance can immediately interrupt communication. Make sure you have a backup and maintenance authorization." + conflictNote)) return;
-        var verified = false;
+        // SafeChangeAddressAsync writes the settings (restarting the card for an identity change),
+        // then finds the card again, reconnects and reads the settings back before it reports success.
         await RunAsync("Applying settings…", async token =>
         {
-            await ExecuteTrialLimitedAsync(TrialCardProgram, async () => verified = await connection.ApplySettingsAsync(settings, token));
-            // The "after" backup is saved straight after the card write and before any restart or
-            // rediscovery, so it exists even if the card stops answering afterwards.
-            ConfigurationBackup.Save("after", selectedDevice, settings, currentCsvPath, rows);
-
-            if (restartForIdentityChange)
-            {
-                // A Device Instance change requires the station to stop using the old
-                // identity and start the new one together. Do this only after the user
-                // has confirmed the write and after BACsetEasy has saved its recovery backup.
-                FooterStatus.Text = "Restarting the card on the new Device Instance…";
-                await BacnetNativeLibrary.RestartStationAsync(
-                    settings.DeviceInstanceEnabled ? settings.DeviceInstanceLow : null,
-                    "BACsetEasy apply", token);
-            }
-
-            // A MAC-address write changes where the *next* command must go. If the
-            // card now reports a Device Instance other than the value displayed in
-            // this workflow, resolve that BACnet identity before the mandatory read.
-            if (selectedDevice is { }
-                && (selectedDevice.MacAddress != settings.LocalMac || selectedDevice.DeviceInstance != (uint)settings.DeviceInstanceLow))
-            {
-                var discovered = await connection.DiscoverAsync(token);
-                // Preference goes from an exact match on MAC and instance, to the instance alone,
-                // to the MAC alone, and finally to the last device discovered. If nothing answered
-                // at all, selectedDevice becomes null.
-                selectedDevice = discovered.FirstOrDefault(d => d.MacAddress == settings.LocalMac &&
-                    d.DeviceInstance == (uint)settings.DeviceInstanceLow)
-                    ?? discovered.LastOrDefault(d => d.DeviceInstance == (uint)settings.DeviceInstanceLow)
-                    ?? discovered.FirstOrDefault(d => d.MacAddress == settings.LocalMac)
-                    ?? discovered.LastOrDefault();
-            }
-            DeviceDetails.Text = FormatDeviceDetails(
-                "Connected; settings applied" + (verified ? " and read back verified" : ""),
-                selectedDevice, settings);
+            if (await connection.DeviceInstanceExistsAsync(settings.DeviceInstance, token))
+                throw new InvalidOperationException($"Device Instance {settings.DeviceInstance} is already used by another device on this network.");
+            await SafeChangeAddressAsync(token, restartForIdentityChange, settings, identityChanges);
         });
+    }
+
+    /// <summary>
+    /// Reads Card settings, each numeric box against its registered range; error names the first
+    /// field that does not fit.
+    /// </summary>
+    private bool TrySettings(out CardSettings settings, out string error)
+    {
+        settings = null!;
+        var values = new ulong[7];
+        TextBox[] boxes = [DeviceInstanceBox, StationBox, MaxMasterBox, MaxFramesBox, MaxAnalogBox, MaxIntegerBox, MaxDigitalBox];
+        for (var i = 0; i < boxes.Length; i++)
+            if (!TryNumber(boxes[i], out values[i], out error)) return false;
+        if (BaudBox.SelectedItem is not ComboBoxItem { Content: string baudText })
+        {
+            error = "Choose the card's baud rate.";
+            return false;
+        }
+        settings = new CardSettings((uint)values[0], (byte)values[1], (byte)values[2], (byte)values[3],
+            int.Parse(baudText, CultureInfo.InvariantCulture), (ushort)values[4], (ushort)values[5], (ushort)values[6]);
+        error = "";
+        return true;
+    }
+
+    /// <summary>
+    /// Lists what the settings change in the connected card's BACnet identity, its Device Instance;
+    /// station and baud changes are followed by rediscovery instead.
+    /// </summary>
+    private IReadOnlyList<string> DescribeIdentityChanges(CardSettings settings) =>
+        selectedDevice is { } device && device.DeviceInstance != settings.DeviceInstance
+            ? [$"Device Instance {device.DeviceInstance} → {settings.DeviceInstance}"]
+            : [];
+
+    /// <summary>
+    /// On MS/TP this computer joins the card's token ring, so its address must differ from the
+    /// card's new station address. A clash moves this computer to the highest free address up to the
+    /// card's Max Master and returns a note saying so; null means nothing changed. Throws
+    /// InvalidOperationException when this computer's address is invalid or no address is free.
+    /// </summary>
+    private string? AutoResolveLocalAddressConflict(CardSettings settings)
+    {
+        if (TransportBox.SelectedIndex != 1) return null;
+        if (!TryNumber(LocalMacBox, out var localMac, out var error)) throw new InvalidOperationException(error);
+        if (localMac != settings.StationAddress) return null;
+        var free = Enumerable.Range(0, settings.MaxMaster + 1).Reverse().FirstOrDefault(address => address != settings.StationAddress, -1);
+        if (free < 0)
+            throw new InvalidOperationException($"Station {settings.StationAddress} with Max Master {settings.MaxMaster} leaves this computer no free MS/TP address. Raise Max Master or choose another station address.");
+        LocalMacBox.Text = free.ToString(CultureInfo.InvariantCulture);
+        return $"This computer's MS/TP address changes from {localMac} to {free}, because the card will use station {settings.StationAddress}.";
+    }
+
+    private static bool ConfirmLiveWrite(string message) =>
+        MessageBox.Show(message, "Confirm card write", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK;
+
+    /// <summary>
+    /// Works out the map lengths the rows need as the upload writes them (every named row) and puts
+    /// them into Card settings.
+    /// </summary>
+    private VariableCounts ApplyInferredVariableCounts()
+    {
+        var counts = CsvIndexFile.InferVariableCounts(rows, false);
+        MaxAnalogBox.Text = counts.Analog.ToString(CultureInfo.InvariantCulture);
+        MaxIntegerBox.Text = counts.Integer.ToString(CultureInfo.InvariantCulture);
+        MaxDigitalBox.Text = counts.Digital.ToString(CultureInfo.InvariantCulture);
+        return counts;
     }
 
     private void OpenCsv_Click(object sender, RoutedEventArgs e)
@@ -529,8 +583,8 @@ public partial class MainWindow
             return;
         }
         var missingNames = rows.Count(x => x.Selected && string.IsNullOrWhiteSpace(x.ObjectName));
-        // The counts are worked out again here because rows may have been edited or deselected
-        // since the CSV was loaded.
+        // The counts are worked out again here because rows may have been edited since the CSV
+        // was loaded.
         var counts = ApplyInferredVariableCounts();
         var unreviewed = rows.Count(x => x.Selected && x.ReviewDetails == "Not reviewed");
         if (!ConfirmLiveWrite($"Upload {rows.Count(x => x.Selected && !string.IsNullOrWhiteSpace(x.ObjectName))} object rows?\n\nMapped lengths will be set automatically first:\nAnalog: {counts.Analog}\nInteger: {counts.Integer}\nDigital: {counts.Digital}{(missingNames > 0 ? $"\n\n{missingNames} blank index name(s) will be skipped automatically." : "")}{(unreviewed > 0 ? $"\n\nWarning: {unreviewed} rows have not been reviewed against the card." : "\n\nAll imported properties have been compared with the card.")}")) return;
@@ -554,6 +608,50 @@ public partial class MainWindow
                 UploadStatus.Text = $"✓ Verified {UploadProgress.Value:0} rows";
                 FooterStatus.Text = "Property upload and read-back verification complete.";
             });
+        });
+    }
+
+    private async void ReviewNames_Click(object sender, RoutedEventArgs e)
+    {
+        if (rows.Count == 0)
+        {
+            MessageBox.Show("Open a CSV file first.", "No index names", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        UploadProgress.Maximum = Math.Max(1, rows.Count(x => x.Selected));
+        UploadProgress.Value = 0;
+        var progress = new Progress<(int Done, int Total, string Item)>(p =>
+        {
+            UploadProgress.Value = p.Done;
+            UploadStatus.Text = $"Reviewing {p.Done}/{p.Total}  {p.Item}";
+            IndexGrid.Items.Refresh();
+        });
+        await RunAsync("Reviewing imported properties against the card…", async token =>
+        {
+            await connection.ReviewNamesAsync(rows, progress, token);
+            IndexGrid.Items.Refresh();
+            UploadStatus.Text = $"✓ Reviewed: {rows.Count(x => x.Result == "Already matches")} already match, {rows.Count(x => x.Result == "Change pending")} to change, {rows.Count(x => x.Result == "Unavailable")} unreadable";
+        });
+    }
+
+    /// <summary>
+    /// Saves the card's current values of the loaded indexes' properties, in a CSV that Restore
+    /// backup can program back.
+    /// </summary>
+    private async void Backup_Click(object sender, RoutedEventArgs e)
+    {
+        if (rows.Count == 0)
+        {
+            MessageBox.Show("Open a CSV file first; the backup reads the card's values for the loaded indexes.", "No index names", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        var dialog = new SaveFileDialog { FileName = $"card-backup-{DateTime.Now:yyyyMMdd-HHmmss}.csv", Filter = "BACset backup CSV (*.csv)|*.csv" };
+        if (dialog.ShowDialog() != true) return;
+        var progress = new Progress<(int Done, int Total, string Item)>(p => UploadStatus.Text = $"Backing up {p.Done}/{p.Total}  {p.Item}");
+        await RunAsync("Backing up the card's values…", async token =>
+        {
+            await connection.BackupAsync(rows, dialog.FileName, progress, token);
+            UploadStatus.Text = "✓ Backup saved: " + dialog.FileName;
         });
     }
 }

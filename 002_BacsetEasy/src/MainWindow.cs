@@ -232,6 +232,27 @@ public partial class MainWindow
         return ports.ToArray();
     }
 
+    /// <summary>
+    /// Lists the COM ports present now, FTDI adapters first, each group in port-number order. The
+    /// current choice is kept while its port is present; otherwise the first port is selected, a
+    /// detected FTDI adapter when there is one. Opening the list (manual) reports what was found.
+    /// </summary>
+    private void RefreshComPorts(ComboBox box, bool manual)
+    {
+        var ftdi = GetFtdiComPorts();
+        var ports = SerialPort.GetPortNames().Distinct(StringComparer.OrdinalIgnoreCase)
+            .OrderBy(port => ftdi.Contains(port, StringComparer.OrdinalIgnoreCase) ? 0 : 1)
+            .ThenBy(PortSortKey).ThenBy(port => port, StringComparer.OrdinalIgnoreCase).ToList();
+        var current = box.SelectedItem as string;
+        box.Items.Clear();
+        foreach (var port in ports) box.Items.Add(port);
+        box.SelectedItem = current is not null && ports.Contains(current) ? current : ports.FirstOrDefault();
+        if (manual)
+            FooterStatus.Text = ports.Count == 0
+                ? "No COM ports found. Connect the USB-to-RS485 adapter; Help links the FTDI driver if it still does not appear."
+                : $"{ports.Count} COM port(s) found{(ftdi.Contains(ports[0], StringComparer.OrdinalIgnoreCase) ? $"; FTDI adapter on {ports[0]}" : "")}.";
+    }
+
     private void ShowAboutOnFirstRun()
     {
         try
@@ -476,6 +497,16 @@ public partial class MainWindow
         if (!IsLoaded || CarelProfileBox.SelectedItem is not CarelModbusProfile profile) return;
         CarelProfileStatus.Text = $"Limits — D:{profile.MaxDigital:N0}  A:{profile.MaxAnalog:N0}  I:{profile.MaxInteger:N0}; Integer offset {profile.IntegerOffset:N0}.";
         UpdateCarelNumericLimits();
+    }
+
+    /// <summary>Bounds the CAREL index boxes to 1 through the selected profile's limit for the selected type.</summary>
+    private void UpdateCarelNumericLimits()
+    {
+        if (CarelProfileBox.SelectedItem is not CarelModbusProfile profile || CarelTypeBox.SelectedItem is not ComboBoxItem item) return;
+        var carelType = item.Content?.ToString();
+        var limit = (ulong)(carelType == "Digital" ? profile.MaxDigital : carelType == "Integer" ? profile.MaxInteger : profile.MaxAnalog);
+        numericFieldRules[CarelIndexStartBox] = new(1, limit, $"CAREL {carelType} start index");
+        numericFieldRules[CarelWriteIndexBox] = new(1, limit, $"CAREL {carelType} index");
     }
 
     private async void CarelRead_Click(object sender, RoutedEventArgs e)

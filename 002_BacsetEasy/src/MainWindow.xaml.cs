@@ -68,7 +68,7 @@ public partial class MainWindow : Window
     {
         persistModePreferences = !suppressFirstRunAbout;
         licenseStateStore = new TellaNex.Licensing.WindowsLicenseStateStore(
-            "fieldlink-configurator");
+            LicenseConfiguration.ProductId);
         InitializeComponent();
         ConfigureNumericFields();
         ConfigureTextFieldValidation();
@@ -108,13 +108,13 @@ public partial class MainWindow : Window
         if (persistModePreferences)
         {
             licensingClient = new TellaNex.Licensing.LicensingClient(
-                "https://license-api.example",
-                "fieldlink-configurator",
+                LicenseConfiguration.ApiBaseUrl,
+                LicenseConfiguration.ProductId,
                 appVersion);
             entitlementManager = new TellaNex.Licensing.EntitlementManager(
                 licensingClient,
                 licenseStateStore,
-                7);
+                LicenseConfiguration.MaximumOfflineDays);
             LicenseDeviceText.Text = Environment.MachineName;
             LicenseFingerprintText.Text = licensingClient.DeviceFingerprintSuffix;
             // Everything stays disabled and Settings is shown until the saved registration is
@@ -228,13 +228,13 @@ public partial class MainWindow : Window
             TellaNex.Licensing.EntitlementStatus.ActivationRequired => "Action required",
             TellaNex.Licensing.EntitlementStatus.Active when result.IsTrial => "Evaluation mode",
             TellaNex.Licensing.EntitlementStatus.Active => "Licensed",
-            TellaNex.Licensing.EntitlementStatus.Offline => "Offline grace",
+            TellaNex.Licensing.EntitlementStatus.OfflineGrace => "Offline grace",
             TellaNex.Licensing.EntitlementStatus.Expired => "Expired",
             TellaNex.Licensing.EntitlementStatus.Deactivated => "Deactivated",
             _ => "Action required"
         };
         LicenseStateText.Text = status;
-        LicenseStatusDetails.Text = result.Status == TellaNex.Licensing.EntitlementStatus.Offline && result.OfflineUntilUtc is not null
+        LicenseStatusDetails.Text = result.Status == TellaNex.Licensing.EntitlementStatus.OfflineGrace && result.OfflineUntilUtc is not null
             ? $"{result.Message} Reconnect by {result.OfflineUntilUtc.Value.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)}."
             : result.Message;
         LicenseProductText.Text = string.IsNullOrWhiteSpace(result.ProductName) ? "FieldLink Configurator" : result.ProductName;
@@ -244,7 +244,7 @@ public partial class MainWindow : Window
             ? $"Evaluation — programs {result.TrialCardProgramsRemaining}, address changes {result.TrialAddressChangesRemaining}, point writes {result.TrialPointWritesRemaining} remaining"
             : result.CanUsePaidFeatures ? "Permanent licensed access" : "Not available";
         var success = result.Status == TellaNex.Licensing.EntitlementStatus.Active;
-        var offline = result.Status == TellaNex.Licensing.EntitlementStatus.Offline;
+        var offline = result.Status == TellaNex.Licensing.EntitlementStatus.OfflineGrace;
         // Green for Active, amber for Offline grace, red for every other status, including Error.
         LicenseStatusPanel.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(success ? "#E3F3F0" : offline ? "#FFF6DC" : "#FCE9E6"));
         LicenseStatusPanel.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(success ? "#B9DDD6" : offline ? "#EAD28A" : "#E7B8AF"));

@@ -3,7 +3,8 @@ namespace System.IO.BACnet;
 
 public static class SerialTransport
 {
-    // PLACEHOLDER until the MS/TP transport is written (issue 6).
+    /// <summary>An MS/TP master node on a serial port (8 data bits, no parity, one stop bit) at this station
+    /// address, polling for masters up to maxMaster and sending up to maxInfoFrames frames per token.</summary>
     public static IBacnetTransport Mstp(string port, int baudRate, byte localMac, byte maxMaster, byte maxInfoFrames) =>
-        throw new NotImplementedException();
+        new MstpTransport(port, baudRate, localMac, maxMaster, maxInfoFrames);
 }
