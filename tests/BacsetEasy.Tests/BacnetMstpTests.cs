@@ -29,6 +29,8 @@ public sealed class BacnetMstpTests
         {
             socat.Kill();
             socat.WaitForExit();
+            File.Delete(link + "-a");
+            File.Delete(link + "-b");
         }
     }
 
