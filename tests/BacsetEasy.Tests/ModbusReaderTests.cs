@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Ports;
 using System.Net;
 using CarelModbusDevice;
@@ -117,32 +116,16 @@ public sealed class ModbusReaderTests : IDisposable
     }
 
     [Fact]
-    public async Task Rtu_read_over_a_pseudo_terminal_pair()
+    public Task Rtu_read_over_a_pseudo_terminal_pair() => SerialLine.RunAsync(async (computer, line) =>
     {
-        var link = Path.Combine(Path.GetTempPath(), "modbus-test-" + Guid.NewGuid().ToString("N")[..8]);
-        using var socat = Process.Start(new ProcessStartInfo("socat",
-            $"pty,raw,echo=0,link={link}-a pty,raw,echo=0,link={link}-b"))!;
-        try
-        {
-            for (var wait = 0; !(File.Exists(link + "-a") && File.Exists(link + "-b")); wait++)
-            {
-                Assert.True(wait < 50, "socat did not create the pseudo-terminal pair.");
-                await Task.Delay(100);
-            }
-            using var rtuDevice = new CarelController(7, extended: true);
-            rtuDevice.StartRtu(link + "-b", 19200);
+        using var rtuDevice = new CarelController(7, extended: true);
+        rtuDevice.StartRtu(line, 19200);
 
-            var values = await ModbusReader.ReadAsync(new ModbusReadOptions(false, "", 0, link + "-a", 19200,
-                Parity.None, StopBits.One, 7, "Holding Registers", 5002, 2));
+        var values = await ModbusReader.ReadAsync(new ModbusReadOptions(false, "", 0, computer, 19200,
+            Parity.None, StopBits.One, 7, "Holding Registers", 5002, 2));
 
-            Assert.Equal(["5002", "5003"], values.Select(v => v.Decimal));
-        }
-        finally
-        {
-            socat.Kill();
-            socat.WaitForExit();
-        }
-    }
+        Assert.Equal(["5002", "5003"], values.Select(v => v.Decimal));
+    });
 
     /// <summary>Reports on the caller's thread, so every report has landed when the scan returns.</summary>
     private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
