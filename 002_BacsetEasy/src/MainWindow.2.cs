@@ -571,13 +571,18 @@ public partial class MainWindow : Window
             Line(Field("Analog variables", MaxAnalogBox), Field("Integer variables", MaxIntegerBox), Field("Digital variables", MaxDigitalBox)),
             SettingsValidationStatus, ApplySettingsButton, SettingsStatus));
 
+        // A live check box in a read-only grid: a DataGridCheckBoxColumn edit left open makes the Items.Refresh
+        // calls during review and upload throw.
+        var useBox = new FrameworkElementFactory(typeof(CheckBox));
+        useBox.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(IndexRow.Selected)));
         Columns(IndexGrid,
-            new DataGridCheckBoxColumn { Header = "Use", Binding = new Binding(nameof(IndexRow.Selected)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged } },
+            new DataGridTemplateColumn { Header = "Use", CellTemplate = new DataTemplate { VisualTree = useBox } },
             Column("Type", nameof(IndexRow.ObjectType)), Column("Instance", nameof(IndexRow.ObjectInstance)),
             Column("Name", nameof(IndexRow.ObjectName)), Column("Description", nameof(IndexRow.Description)),
             Column("Units", nameof(IndexRow.Units)), Column("Card name", nameof(IndexRow.CurrentName)),
             Column("Card description", nameof(IndexRow.CurrentDescription)), Column("Result", nameof(IndexRow.Result)),
             Column("Details", nameof(IndexRow.ReviewDetails)), Column("Properties", nameof(IndexRow.PropertySummary)));
+        IndexGrid.IsReadOnly = true;
         SetTab(IndexNamesTab, "Index names", Docked(
             Line(templateButton, openCsvButton, reviewNamesButton, backupButton, uploadButton), UploadProgress, UploadStatus, IndexGrid));
 
