@@ -481,13 +481,20 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Lists what the settings change in the connected card's BACnet identity, its Device Instance;
-    /// station and baud changes are followed by rediscovery instead.
+    /// Lists what the settings change in where the connected card answers: its Device Instance and,
+    /// on MS/TP, the station it answered from and the session's baud rate, which the card takes up
+    /// when it restarts.
     /// </summary>
-    private IReadOnlyList<string> DescribeIdentityChanges(CardSettings settings) =>
-        selectedDevice is { } device && device.DeviceInstance != settings.DeviceInstance
-            ? [$"Device Instance {device.DeviceInstance} → {settings.DeviceInstance}"]
-            : [];
+    private IReadOnlyList<string> DescribeIdentityChanges(CardSettings settings)
+    {
+        if (selectedDevice is not { } device) return [];
+        List<string> changes = [];
+        if (device.DeviceInstance != settings.DeviceInstance) changes.Add($"Device Instance {device.DeviceInstance} → {settings.DeviceInstance}");
+        if (TransportBox.SelectedIndex != 1) return changes;
+        if (ParseMstpStationAddress(device.Address) is { } station && station != settings.StationAddress) changes.Add($"Station address {station} → {settings.StationAddress}");
+        if ((connection as BacnetCardConnection)?.ActiveMstpBaudRate is { } baud && baud != settings.BaudRate) changes.Add($"Baud rate {baud:N0} → {settings.BaudRate:N0}");
+        return changes;
+    }
 
     /// <summary>
     /// On MS/TP this computer joins the card's token ring, so its address must differ from the

@@ -6,7 +6,7 @@ using System.IO.Ports;
 
 namespace System.IO.BACnet;
 
-internal sealed class MstpTransport : IBacnetTransport
+public sealed class MstpTransport : IBacnetTransport
 {
     private enum FrameType : byte
     {
@@ -26,9 +26,12 @@ internal sealed class MstpTransport : IBacnetTransport
         FrameAbortMs = 100, Npoll = 50, RetryToken = 1;
 
     private readonly SerialPort port;
-    private readonly byte station, maxMaster, maxInfoFrames;
+    private readonly byte maxMaster, maxInfoFrames;
+    private byte station;
     /// <summary>Tturnaround: 40 bit times of silence before this node drives the line.</summary>
-    private readonly int turnaroundMs;
+    private int turnaroundMs;
+    /// <summary>The station and baud rate that Readdress asked for, taken up by the master node.</summary>
+    private (byte Station, int BaudRate)? readdress;
     private readonly List<Frame> outgoing = [];
     private readonly BlockingCollection<Frame> incoming = new();
     private readonly CancellationTokenSource stop = new();
@@ -66,6 +69,14 @@ internal sealed class MstpTransport : IBacnetTransport
         }
     }
 
+    /// <summary>Moves this node to another station address and baud rate with the port left open: it drops out of
+    /// the token ring once any reply it is sending has gone, and joins again from the new address.</summary>
+    public void Readdress(byte localMac, int baudRate)
+    {
+        lock (outgoing)
+            readdress = (localMac, baudRate);
+    }
+
     public void Dispose()
     {
         stop.Cancel();
@@ -86,6 +97,20 @@ internal sealed class MstpTransport : IBacnetTransport
         {
             while (true)
             {
+                (byte Station, int BaudRate)? moved;
+                lock (outgoing)
+                    (moved, readdress) = (readdress, null);
+                if (moved is { } move)
+                {
+                    station = next = poll = move.Station;
+                    port.BaudRate = move.BaudRate;
+                    turnaroundMs = (40_000 + move.BaudRate - 1) / move.BaudRate;
+                    tokenCount = Npoll;
+                    frameCount = retryCount = 0;
+                    soleMaster = false;
+                    pending = null;
+                    state = State.Idle;
+                }
                 switch (state)
                 {
                     case State.Idle:

@@ -9,7 +9,8 @@ namespace CarelBacnetCard;
 /// The card's device object holds the MS/TP settings (proprietary 1001 station, 1002 baud, Max_Master,
 /// Max_Info_Frames) and the mapped variable counts (1009 analog, 1010 integer, 1011 digital). The counts decide
 /// which points exist: analog n is analog-value n, integer n is analog-value and multi-state-value 1000 + n,
-/// digital n is binary-value n. Names and texts are kept in ASCII, as the card stores them.
+/// digital n is binary-value n. Names and texts are kept in ASCII, as the card stores them. A warm restart on MS/TP
+/// moves the card to the station and baud rate held in 1001 and 1002.
 /// </summary>
 public sealed class CarelCard : IDisposable
 {
@@ -288,6 +289,9 @@ public sealed class CarelCard : IDisposable
                         throw new BacnetError(BacnetErrorClasses.ERROR_CLASS_SERVICES, BacnetErrorCodes.ERROR_CODE_SERVICE_REQUEST_DENIED);
                     if (given != password)
                         throw new BacnetError(BacnetErrorClasses.ERROR_CLASS_SECURITY, BacnetErrorCodes.ERROR_CODE_PASSWORD_FAILURE);
+                    // Once restarted, a card on MS/TP answers from the station and at the baud rate it now holds.
+                    if (transport is MstpTransport mstp)
+                        mstp.Readdress(Convert.ToByte(device[Station].Value), Convert.ToInt32(device[Baud].Value));
                     return [0x20, invokeId, service];
                 }
                 default:
