@@ -71,7 +71,7 @@ public enum BacnetErrorClasses : uint
 
 public enum BacnetErrorCodes : uint
 {
-    ERROR_CODE_OTHER = 0, ERROR_CODE_INVALID_DATA_TYPE = 9, ERROR_CODE_PASSWORD_FAILURE = 26,
+    ERROR_CODE_INVALID_DATA_TYPE = 9, ERROR_CODE_PASSWORD_FAILURE = 26,
     ERROR_CODE_SERVICE_REQUEST_DENIED = 29, ERROR_CODE_UNKNOWN_OBJECT = 31, ERROR_CODE_UNKNOWN_PROPERTY = 32,
     ERROR_CODE_VALUE_OUT_OF_RANGE = 37, ERROR_CODE_WRITE_ACCESS_DENIED = 40, ERROR_CODE_INVALID_ARRAY_INDEX = 42,
     ERROR_CODE_PROPERTY_IS_NOT_AN_ARRAY = 50
@@ -120,6 +120,4 @@ public struct BacnetValue
     }, value)
     {
     }
-
-    public override string ToString() => Value?.ToString() ?? "";
 }

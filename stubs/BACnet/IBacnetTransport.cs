@@ -16,7 +16,7 @@ public interface IBacnetTransport : IDisposable
 
 /// <summary>A link address: six bytes (IPv4 address and port) on BACnet/IP, one byte (station) on MS/TP; for a
 /// device behind a router, the router's link address plus the device's network number and address there.</summary>
-public sealed class BacnetAddress : IEquatable<BacnetAddress>
+public sealed class BacnetAddress
 {
     public BacnetAddress(byte[] mac) => Mac = mac;
 
@@ -30,11 +30,4 @@ public sealed class BacnetAddress : IEquatable<BacnetAddress>
     public override string ToString() => (Mac.Length == 6
         ? $"{Mac[0]}.{Mac[1]}.{Mac[2]}.{Mac[3]}:{(Mac[4] << 8) | Mac[5]}"
         : string.Join(":", Mac)) + (Network == 0 ? "" : $" net {Network}:{string.Join(":", RoutedMac)}");
-
-    public bool Equals(BacnetAddress? other) => other is not null && Mac.AsSpan().SequenceEqual(other.Mac)
-        && Network == other.Network && RoutedMac.AsSpan().SequenceEqual(other.RoutedMac);
-
-    public override bool Equals(object? obj) => Equals(obj as BacnetAddress);
-
-    public override int GetHashCode() => ToString().GetHashCode();
 }

@@ -28,7 +28,6 @@ public interface IModbusMaster : IDisposable
 public sealed class SlaveException(byte functionCode, byte slaveExceptionCode)
     : Exception($"Modbus exception {slaveExceptionCode} ({Describe(slaveExceptionCode)}) in reply to function {functionCode}.")
 {
-    public byte FunctionCode { get; } = functionCode;
     public byte SlaveExceptionCode { get; } = slaveExceptionCode;
 
     private static string Describe(byte code) => code switch

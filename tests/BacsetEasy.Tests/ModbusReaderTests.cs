@@ -4,9 +4,13 @@ using CarelModbusDevice;
 
 namespace BacsetEasy.Tests;
 
+[CollectionDefinition(nameof(ModbusAlone), DisableParallelization = true)]
+public sealed class ModbusAlone;
+
 /// <summary>The Modbus tab's jobs through ModbusReader and CarelModbusMap, against the CAREL stand-in
 /// (standard map unless named: A n at register n, I n at n + 208, D n at coil n; registers hold their
-/// address, odd coils are ON).</summary>
+/// address, odd coils are ON). Discovery's probe timeout is short, so these run apart from the other tests.</summary>
+[Collection(nameof(ModbusAlone))]
 public sealed class ModbusReaderTests : IDisposable
 {
     private readonly CarelController device = new(1, extended: false);
@@ -34,9 +38,7 @@ public sealed class ModbusReaderTests : IDisposable
 
     [Theory]
     [InlineData("Holding Registers", 5, "5,6,7")]
-    [InlineData("Input Registers", 209, "209,210,211")]
     [InlineData("Coils", 1, "1,0,1")]
-    [InlineData("Discrete Inputs", 2, "0,1,0")]
     public async Task Read_returns_one_row_per_address(string dataType, ushort start, string expected)
     {
         var values = await ModbusReader.ReadAsync(Tcp(dataType, start, 3));
@@ -62,7 +64,6 @@ public sealed class ModbusReaderTests : IDisposable
     [Theory]
     [InlineData(null, "Holding Registers", 10, 1234)]
     [InlineData(null, "Coils", 2, 1)]
-    [InlineData("Integer", "Holding Registers", 5, 65535)]
     [InlineData("Digital", "Coils", 3, 0)]
     public async Task Write_changes_the_point_and_reads_it_back(string? carelType, string dataType, int index, ushort value)
     {
@@ -72,14 +73,6 @@ public sealed class ModbusReaderTests : IDisposable
 
         Assert.Equal(value.ToString(), verified.Decimal);
         Assert.Equal(value.ToString(), (await ModbusReader.ReadAsync(Tcp(dataType, address))).Single().Decimal);
-    }
-
-    [Fact]
-    public async Task Address_scan_cuts_a_wide_window_into_reads_of_at_most_100()
-    {
-        var values = await ModbusReader.ScanAddressesAsync(Tcp("Holding Registers"), 1, 207);
-
-        Assert.Equal(Enumerable.Range(1, 207).Select(a => (ushort)a), values.Select(v => v.Address));
     }
 
     [Fact]

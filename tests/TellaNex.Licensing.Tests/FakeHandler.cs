@@ -18,10 +18,6 @@ internal sealed class FakeHandler : HttpMessageHandler
     public static HttpResponseMessage Reply(HttpStatusCode status, string body, string mediaType = "application/json") =>
         new(status) { Content = new StringContent(body, Encoding.UTF8, mediaType) };
 
-    public static HttpResponseMessage Ok(string token) => Reply(
-        HttpStatusCode.OK,
-        $"{{\"success\":true,\"message\":\"License active.\",\"activationToken\":\"{token}\",\"gracePeriodDays\":7}}");
-
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         Requests.Add(request);
