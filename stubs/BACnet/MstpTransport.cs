@@ -28,8 +28,6 @@ public sealed class MstpTransport : IBacnetTransport
     private readonly SerialPort port;
     private readonly byte maxMaster, maxInfoFrames;
     private byte station;
-    /// <summary>Tturnaround: 40 bit times of silence before this node drives the line.</summary>
-    private int turnaroundMs;
     /// <summary>The station and baud rate that Readdress asked for, taken up by the master node.</summary>
     private (byte Station, int BaudRate)? readdress;
     private readonly List<Frame> outgoing = [];
@@ -43,7 +41,6 @@ public sealed class MstpTransport : IBacnetTransport
         station = localMac;
         this.maxMaster = maxMaster;
         this.maxInfoFrames = maxInfoFrames;
-        turnaroundMs = (40_000 + baudRate - 1) / baudRate;
     }
 
     public event Action<IBacnetTransport, byte[], BacnetAddress>? MessageReceived;
@@ -104,7 +101,6 @@ public sealed class MstpTransport : IBacnetTransport
                 {
                     station = next = poll = move.Station;
                     port.BaudRate = move.BaudRate;
-                    turnaroundMs = (40_000 + move.BaudRate - 1) / move.BaudRate;
                     tokenCount = Npoll;
                     frameCount = retryCount = 0;
                     soleMaster = false;
@@ -345,7 +341,8 @@ public sealed class MstpTransport : IBacnetTransport
             frame[^2] = (byte)crc;
             frame[^1] = (byte)(crc >> 8);
         }
-        Thread.Sleep(turnaroundMs);
+        // Tturnaround: 40 bit times of silence before this node drives the line.
+        Thread.Sleep((40_000 + port.BaudRate - 1) / port.BaudRate);
         port.Write(frame, 0, frame.Length);
     }
 
