@@ -879,7 +879,8 @@ namespace BacsetEasy
                 }
                 cachedObjectNames[key] = name;
             }
-            else if (name != "Name unavailable")
+            // A name left blank or unavailable by the first read is no reply on later scans.
+            else if (name.Length > 0 && name != "Name unavailable")
             {
                 responded = true;
             }
@@ -995,9 +996,9 @@ namespace BacsetEasy
 
         private static BacnetValue ConvertValue(string property, string value, string objectType)
         {
-            // Only trimming and lower-casing happen here. Hyphenated names such as "present-value"
-            // do not match the underscore forms below and reach the final exception.
-            string normalized = property.Trim().ToLowerInvariant();
+            // Hyphens and spaces become underscores, as in ParseProperty, so "present-value"
+            // matches the underscore forms below.
+            string normalized = property.Trim().Replace('-', '_').Replace(' ', '_').ToLowerInvariant();
             if (normalized is "object_name" or "description" or "inactive_text" or "active_text" or "state_text")
                 return new BacnetValue(value);
             if (normalized == "units")

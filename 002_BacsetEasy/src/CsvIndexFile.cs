@@ -233,10 +233,12 @@ public static class CsvIndexFile
         // have different keys.
         foreach (var group in source.GroupBy(x => string.Join("|", x.Properties.Keys), StringComparer.OrdinalIgnoreCase))
         {
-            var properties = group.First().Properties.Keys.ToList();
+            // A row with no properties gets a blank column, which the reader skips, so the header
+            // still has the three columns it needs.
+            var properties = group.First().Properties.Keys.DefaultIfEmpty("").ToList();
             sb.AppendLine(ToCsv(["Object_Type", "Object_Instance", .. properties]));
             foreach (var row in group)
-                sb.AppendLine(ToCsv([row.ObjectType, row.ObjectInstance.ToString(CultureInfo.InvariantCulture), .. properties.Select(k => row.Properties[k])]));
+                sb.AppendLine(ToCsv([row.ObjectType, row.ObjectInstance.ToString(CultureInfo.InvariantCulture), .. properties.Select(k => row.Properties.GetValueOrDefault(k, ""))]));
         }
         // The file is written as UTF-8 with a BOM.
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));

@@ -289,7 +289,8 @@ internal static class ErrorReporter
     {
         attached = false;
         var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "unknown";
-        var detail = exception?.ToString() ?? ReadExcerpt(reportPath);
+        // The email body gets the same redaction as a saved report.
+        var detail = Redact(exception?.ToString() ?? ReadExcerpt(reportPath));
         // This caps the excerpt at 1400 characters before the whole body goes into the mailto URI.
         // Percent-encoding can triple the length of each character.
         if (detail.Length > 1400)

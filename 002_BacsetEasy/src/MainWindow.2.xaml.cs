@@ -179,10 +179,10 @@ public partial class MainWindow
     /// port. Release the BACnet session on the UI/dispatcher thread before opening SerialPort.</summary>
     private async Task ReleaseBacnetSerialIfNeeded(ModbusReadOptions options)
     {
-        // TCP never touches the serial port, and a disconnected session holds nothing, so both
-        // skip the release. Afterwards the field holds a placeholder connection and BACnet must be
-        // rediscovered before card commands work again.
-        if (options.Tcp || !connection.IsConnected) return;
+        // TCP never touches the serial port, and a disconnected or BACnet/IP session holds none, so
+        // they skip the release. Afterwards the field holds a placeholder connection and BACnet
+        // must be rediscovered before card commands work again.
+        if (options.Tcp || !connection.IsConnected || (connection as BacnetCardConnection)?.ActiveMstpBaudRate is null) return;
         await connection.DisposeAsync();
         connection = new DisconnectedCardConnection();
         SetConnectedControls(false);

@@ -380,8 +380,8 @@ public partial class MainWindow
             BacnetPollButton.Content = "Stop";
             await RefreshBacnetPointsAsync(showErrors: true);
             // The timer starts only after the first refresh, and only if the connection survived
-            // it.
-            if (connection.IsConnected) bacnetPollTimer.Start();
+            // it and live refresh was not stopped meanwhile, by the button or by a failure.
+            if (connection.IsConnected && BacnetPollButton.IsChecked == true) bacnetPollTimer.Start();
         }
         else
         {

@@ -131,6 +131,8 @@ public sealed class BacnetCardConnectionTests(BacnetCardFixture fixture)
             binary-value,1,UnitEnable,Unit enable command,Off,On
             binary-value,2,AlarmReset,Alarm reset,Idle,Reset
             """);
+        // A property named in the hyphenated form that ParseProperty accepts converts like its underscore form.
+        rows.Add(new IndexRow { ObjectInstance = 2, ObjectName = "ReturnTemp", Properties = { ["present-value"] = "19.5" } });
         await card.UploadAsync(rows, Progress, CancellationToken.None);
         Assert.All(rows, row => Assert.Equal("Verified", row.Result));
         Assert.Equal("SupplyTemp", await card.ReadPropertyAsync("analog-value", 1, "object-name", CancellationToken.None));
@@ -217,6 +219,19 @@ public sealed class BacnetCardConnectionTests(BacnetCardFixture fixture)
         await card.WritePropertyAsync("binary-value", 2, "present-value", "Enumerated", "1", CancellationToken.None);
         var points = await card.ReadPointRangeAsync("binary-value", 1, 4, null, CancellationToken.None);
         Assert.Equal([(1u, "0"), (2u, "1")], points.Select(x => (x.Instance, x.Value)));
+    }
+
+    [Fact]
+    public async Task ReadPointRangeAsync_LeavesOutAnObjectWhoseNameWentUnansweredInAnEarlierScan()
+    {
+        var (standIn, connection, _) = await ConnectByRouterAsync("127.0.0.9", "127.0.0.10", 77009);
+        await using (connection)
+        {
+            standIn.Dispose();
+            Assert.Empty(await connection.ReadPointRangeAsync("binary-value", 3, 3, null, CancellationToken.None));
+            using var restarted = BacnetCardFixture.StartCard("127.0.0.9", 77009);
+            Assert.Empty(await connection.ReadPointRangeAsync("binary-value", 3, 3, null, CancellationToken.None));
+        }
     }
 
     [Fact]

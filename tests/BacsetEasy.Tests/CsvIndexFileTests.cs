@@ -79,6 +79,7 @@ public sealed class CsvIndexFileTests : IDisposable
         Assert.Equal("On", rows[1].Properties["Active_Text"]);
 
         rows[0].Properties["Description"] = "Supply, \"main\" air";
+        rows.Add(new IndexRow { ObjectType = "analog-value", ObjectInstance = 2 });
         var backup = Path.Combine(folder, "backup.csv");
         CsvIndexFile.Write(backup, rows);
         static string Flat(IndexRow x) =>
