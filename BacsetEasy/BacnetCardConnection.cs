@@ -28,7 +28,7 @@ namespace BacsetEasy
         {
             // An existing client is reused. Only the first call builds a transport, which keeps
             // the UDP socket or COM port open across repeated discoveries.
-            bool generatedClient = client is null;
+            bool createClient = client is null;
             // Each discovery starts fresh: found devices, cached object lists, cached names and
             // the current connection are all cleared. A card that changed its instance or address
             // cannot be reached through stale entries.
@@ -40,7 +40,7 @@ namespace BacsetEasy
             // awaiting code off the thread that delivers the callback.
             firstDiscoveryReply = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             bool isIp = options.Transport == "IP";
-            if (generatedClient)
+            if (createClient)
             {
                 IBacnetTransport transport = isIp
                     ? new BacnetIpUdpProtocolTransport(
@@ -410,7 +410,7 @@ namespace BacsetEasy
             {
                 EnsureConnected();
                 var rows = source.Where(x => x.Selected && !string.IsNullOrWhiteSpace(x.ObjectName)).ToList();
-                int consecutive_failures = 0;
+                int consecutiveFailures = 0;
                 for (int rowIndex = 0; rowIndex < rows.Count; rowIndex++)
                 {
                     token.ThrowIfCancellationRequested();
@@ -425,8 +425,8 @@ namespace BacsetEasy
                         : "Could not read: " + string.Join(", ", failures);
                     // Both metadata reads failing counts as a complete failure. Three in a row
                     // trigger a device probe, which throws if the card has stopped answering.
-                    consecutive_failures = failures.Count == 2 ? consecutive_failures + 1 : 0;
-                    if (consecutive_failures >= 3)
+                    consecutiveFailures = failures.Count == 2 ? consecutiveFailures + 1 : 0;
+                    if (consecutiveFailures >= 3)
                         VerifyDeviceStillResponding();
                     progress.Report((rowIndex + 1, rows.Count, row.ObjectName));
                     if (rowIndex + 1 < rows.Count)
@@ -489,7 +489,7 @@ namespace BacsetEasy
                 }
                 var rows = new List<IndexRow>(
                     targets.Count);
-                int completely_unreadable = 0;
+                int completelyUnreadable = 0;
                 for (int targetIndex = 0;
                     targetIndex < targets.Count;
                     targetIndex++)
@@ -556,12 +556,12 @@ namespace BacsetEasy
                     rows.Add(row);
                     // A few unnamed custom points are normal. Check the device only
                     // when several consecutive points could not be read at all.
-                    completely_unreadable =
+                    completelyUnreadable =
                         failures.Count ==
                         target.Properties.Length
-                        ? completely_unreadable + 1
+                        ? completelyUnreadable + 1
                         : 0;
-                    if (completely_unreadable >= 3)
+                    if (completelyUnreadable >= 3)
                         VerifyDeviceStillResponding();
                     progress.Report((
                         targetIndex + 1,
@@ -1100,13 +1100,13 @@ namespace BacsetEasy
         {
             // After closing a serial transport, wait briefly so the COM port is
             // released before a new transport opens it.
-            bool wasSerial = client is not null;
+            bool hadClient = client is not null;
             client?.Dispose();
             client = null;
             connectedAddress = null;
             firstDiscoveryReply = null;
             // The delay happens only when a non-IP client existed. IP disposal returns at once.
-            if (wasSerial && options.Transport != "IP")
+            if (hadClient && options.Transport != "IP")
                 await Task.Delay(400);
         }
 

@@ -66,9 +66,9 @@ public partial class MainWindow : Window
         // change stay as they are.
         if (rows.Count > 0)
         {
-            var progress = new Progress<(int Current, int Total, string Label)>(p =>
+            var progress = new Progress<(int Done, int Total, string Message)>(p =>
             {
-                EasyAddressStatus.Text = $"Reading indexes {p.Item1}/{p.Item2}…";
+                EasyAddressStatus.Text = $"Reading indexes {p.Done}/{p.Total}…";
                 // The grid is refreshed on each progress report because the rows are updated in
                 // place.
                 IndexGrid.Items.Refresh();

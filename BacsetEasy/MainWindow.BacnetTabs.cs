@@ -598,10 +598,10 @@ public partial class MainWindow
         // Math.Max stops the progress bar from getting a maximum of 0 when no rows are selected.
         UploadProgress.Maximum = Math.Max(1, rows.Count(x => x.Selected));
         UploadProgress.Value = 0;
-        var progress = new Progress<(int Done, int Total, string Item)>(p =>
+        var progress = new Progress<(int Done, int Total, string Message)>(p =>
         {
             UploadProgress.Value = p.Done;
-            UploadStatus.Text = $"{p.Done}/{p.Total}  {p.Item}";
+            UploadStatus.Text = $"{p.Done}/{p.Total}  {p.Message}";
             // Each row's review or verification state changes during the upload, so the grid is
             // redrawn on every progress report.
             IndexGrid.Items.Refresh();
@@ -627,10 +627,10 @@ public partial class MainWindow
         }
         UploadProgress.Maximum = Math.Max(1, rows.Count(x => x.Selected));
         UploadProgress.Value = 0;
-        var progress = new Progress<(int Done, int Total, string Item)>(p =>
+        var progress = new Progress<(int Done, int Total, string Message)>(p =>
         {
             UploadProgress.Value = p.Done;
-            UploadStatus.Text = $"Reviewing {p.Done}/{p.Total}  {p.Item}";
+            UploadStatus.Text = $"Reviewing {p.Done}/{p.Total}  {p.Message}";
             IndexGrid.Items.Refresh();
         });
         await RunAsync("Reviewing imported properties against the card…", async token =>
@@ -654,7 +654,7 @@ public partial class MainWindow
         }
         var dialog = new SaveFileDialog { FileName = $"card-backup-{DateTime.Now:yyyyMMdd-HHmmss}.csv", Filter = "BACset backup CSV (*.csv)|*.csv" };
         if (dialog.ShowDialog() != true) return;
-        var progress = new Progress<(int Done, int Total, string Item)>(p => UploadStatus.Text = $"Backing up {p.Done}/{p.Total}  {p.Item}");
+        var progress = new Progress<(int Done, int Total, string Message)>(p => UploadStatus.Text = $"Backing up {p.Done}/{p.Total}  {p.Message}");
         await RunAsync("Backing up the card's values…", async token =>
         {
             await connection.BackupAsync(rows, dialog.FileName, progress, token);

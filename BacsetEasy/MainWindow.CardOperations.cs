@@ -81,7 +81,7 @@ namespace BacsetEasy
                 ? "Only changed selected indexes will be written."
                 : "Selected indexes will be written even when they already contain the same value.";
             if (MessageBox.Show($"Program {named} indexes using Easy Program?{Environment.NewLine}{Environment.NewLine}{overwriteNote}{Environment.NewLine}A restorable backup will be saved before any writes.", LicenseConfiguration.ProductName, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
-            var progress = new Progress<(int done,int total,string name)>(p => { UploadProgress.Value=p.done; UploadStatus.Text=$"{p.done}/{p.total}  {p.name}"; EasyProgramStatus.Text=$"Working: {p.done}/{p.total} {p.name}"; IndexGrid.Items.Refresh(); });
+            var progress = new Progress<(int Done,int Total,string Message)>(p => { UploadProgress.Value=p.Done; UploadStatus.Text=$"{p.Done}/{p.Total}  {p.Message}"; EasyProgramStatus.Text=$"Working: {p.Done}/{p.Total} {p.Message}"; IndexGrid.Items.Refresh(); });
             var backup = CardBackupPath("EASY_PROGRAM");
             var wroteAny = false;
             // The trial is charged only if at least one row with a value was left selected for
@@ -125,7 +125,7 @@ namespace BacsetEasy
             }
             if (!ConfirmLiveWrite($"Quick program {changed.Count} index(es) whose name differs from the card?\n\nA backup of these indexes is saved first, and every write is read back.")) return;
             var backup = CardBackupPath("QUICK_PROGRAM");
-            var progress = new Progress<(int Done, int Total, string Name)>(p => { EasyProgramStatus.Text = $"Working: {p.Done}/{p.Total} {p.Name}"; IndexGrid.Items.Refresh(); });
+            var progress = new Progress<(int Done, int Total, string Message)>(p => { EasyProgramStatus.Text = $"Working: {p.Done}/{p.Total} {p.Message}"; IndexGrid.Items.Refresh(); });
             await RunAsync("Quick Program: backing up and writing changed names…", token => ExecuteTrialLimitedAsync(TrialCardProgram, async () =>
             {
                 var originalSelection = rows.ToDictionary(x => x, x => x.Selected);
@@ -187,9 +187,9 @@ namespace BacsetEasy
             // the bus.
             if (indexReadBusy) return;
             indexReadBusy = true;
-            var progress = new Progress<(int Done, int Total, string Name)>(p =>
+            var progress = new Progress<(int Done, int Total, string Message)>(p =>
             {
-                EasyAddressStatus.Text = $"Reading indexes {p.Done}/{p.Total}: {p.Name}";
+                EasyAddressStatus.Text = $"Reading indexes {p.Done}/{p.Total}: {p.Message}";
                 IndexGrid.Items.Refresh();
             });
             try

@@ -30,8 +30,8 @@ public partial class MainWindow
             // Clear the old result list first so a failed scan does not leave stale units
             // selectable.
             ModbusDiscoveredBox.ItemsSource = null;
-            var progress = new Progress<(int current, int total)>(p =>
-                ModbusStatus.Text = $"Scanning Unit IDs… {p.current}/{p.total}");
+            var progress = new Progress<(int scanned, int total)>(p =>
+                ModbusStatus.Text = $"Scanning Unit IDs… {p.scanned}/{p.total}");
             var devices = await ModbusReader.DiscoverAsync(options, first, last, progress);
             ModbusDiscoveredBox.ItemsSource = devices;
             if (devices.Count > 0) ModbusDiscoveredBox.SelectedIndex = 0;
@@ -284,7 +284,7 @@ public partial class MainWindow
         // Seconds in the file name keep repeated resets in the same minute from overwriting an
         // earlier backup.
         var backup = Path.Combine(folder, $"before-name-reset-{DateTime.Now:yyyyMMdd-HHmmss}.csv");
-        var progress = new Progress<(int current, int total, string name)>(p => MaintenanceStatus.Text = $"Resetting {p.current}/{p.total}: {p.name}");
+        var progress = new Progress<(int Done, int Total, string Message)>(p => MaintenanceStatus.Text = $"Resetting {p.Done}/{p.Total}: {p.Message}");
         await RunAsync("Backing up and resetting names…", async token =>
         {
             await ExecuteTrialLimitedAsync(TrialCardProgram, async () =>
