@@ -268,7 +268,7 @@ internal static class ErrorReporter
         }
         catch (Exception exception)
         {
-            MessageBox.Show("Could not open the email program.\n\nSend the saved report manually to support@fieldlink-help.example.\n\n" + exception.Message, "Email error report", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show($"Could not open the email program.\n\nSend the saved report manually to {SupportEmail}.\n\n" + exception.Message, "Email error report", MessageBoxButton.OK, MessageBoxImage.Error);
             return EmailReportResult.Failed;
         }
     }
@@ -312,7 +312,7 @@ internal static class ErrorReporter
         }
         catch
         {
-            MessageBox.Show("No default email program opened. Send the report manually to support@fieldlink-help.example.\n\nReport: " + (reportPath ?? "not available"), "Email error report", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show($"No default email program opened. Send the report manually to {SupportEmail}.\n\nReport: " + (reportPath ?? "not available"), "Email error report", MessageBoxButton.OK, MessageBoxImage.Information);
             return false;
         }
     }
@@ -354,11 +354,11 @@ internal static class ErrorReporter
         value = Regex.Replace(value, @"(?i)(?:[A-Z]:\\|\\\\)[^\r\n]+", "[path redacted]");
         // Do not remove version numbers such as 1.1.21. Redact only standalone IPv4 addresses.
         value = Regex.Replace(value, @"(?<![\d.])(?:\d{1,3}\.){3}\d{1,3}(?![\d.])", "[network address redacted]");
-        var userName = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        if (!string.IsNullOrWhiteSpace(userName))
+        var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        if (!string.IsNullOrWhiteSpace(userProfile))
         {
             // Windows paths are case-insensitive, so the profile folder is matched ignoring case.
-            value = value.Replace(userName, "[user profile redacted]", StringComparison.OrdinalIgnoreCase);
+            value = value.Replace(userProfile, "[user profile redacted]", StringComparison.OrdinalIgnoreCase);
         }
 
         return value;

@@ -573,8 +573,7 @@ public partial class MainWindow
                 MessageBoxImage.Warning);
             if (confirmation != MessageBoxResult.OK) return;
 
-            var base_options = GetModbusOptions();
-            var options = base_options with { DataType = map.Type, StartAddress = map.Address, Count = 1 };
+            var options = GetModbusOptions() with { DataType = map.Type, StartAddress = map.Address, Count = 1 };
             await ReleaseBacnetSerialIfNeeded(options);
             ModbusStatus.Text = $"Writing {point} and reading it back…";
             // The write runs inside the trial wrapper, so a failed or unverified write returns its

@@ -237,7 +237,7 @@ public partial class MainWindow : Window
         LicenseStatusDetails.Text = result.Status == TellaNex.Licensing.EntitlementStatus.OfflineGrace && result.OfflineUntilUtc is not null
             ? $"{result.Message} Reconnect by {result.OfflineUntilUtc.Value.ToLocalTime().ToString("g", CultureInfo.CurrentCulture)}."
             : result.Message;
-        LicenseProductText.Text = string.IsNullOrWhiteSpace(result.ProductName) ? "FieldLink Configurator" : result.ProductName;
+        LicenseProductText.Text = string.IsNullOrWhiteSpace(result.ProductName) ? LicenseConfiguration.ProductName : result.ProductName;
         LicenseLastCheckedText.Text = result.LastValidatedUtc?.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) ?? "Never";
         LicenseExpiryText.Text = result.ExpiresAt?.ToLocalTime().ToString("d", CultureInfo.CurrentCulture) ?? "No expiration reported";
         LicenseAccessText.Text = result.IsTrial

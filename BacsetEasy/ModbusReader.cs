@@ -71,12 +71,12 @@ public static class ModbusReader
             token.ThrowIfCancellationRequested();
             try
             {
-                Probe(master, (byte)unit, options.DataType, options.StartAddress);
-                found.Add(new((byte)unit, $"Unit {unit} — replied"));
+                Probe(master, unit, options.DataType, options.StartAddress);
+                found.Add(new(unit, $"Unit {unit} — replied"));
             }
             catch (SlaveException ex)
             {
-                found.Add(new((byte)unit, $"Unit {unit} — replied ({ex.SlaveExceptionCode})"));
+                found.Add(new(unit, $"Unit {unit} — replied ({ex.SlaveExceptionCode})"));
             }
             catch (IOException)
             {
