@@ -457,7 +457,7 @@ public partial class MainWindow
             throw new InvalidOperationException("Modbus mode does not use BACnet card discovery.");
         if (TransportBox.SelectedIndex == 0)
         {
-            // BACnetIpClient(string) expects a dotted IP address, not a Windows network-interface
+            // BacnetIpUdpProtocolTransport expects a dotted IP address, not a Windows network-interface
             // name. Let the library choose the adapter when the field is blank; otherwise fail
             // clearly instead of silently discarding an invalid interface value.
             if (!string.IsNullOrWhiteSpace(LocalIpBox.Text) &&

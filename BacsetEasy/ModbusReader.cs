@@ -180,7 +180,7 @@ public static class ModbusReader
         catch (SlaveException) { }
     }
 
-    /// <summary>Reads a block and expands words/bits into reviewable add-value rows.</summary>
+    /// <summary>Reads a block and expands words/bits into reviewable value rows.</summary>
     public static Task<IReadOnlyList<ModbusValue>> ReadAsync(ModbusReadOptions options, CancellationToken token = default) => Task.Run<IReadOnlyList<ModbusValue>>(() =>
     {
         var factory = new ModbusFactory();
